@@ -153,9 +153,8 @@ namespace OpenProject
                 {
                     fileArray[j] = allFiles[j].ToString();
                     string refFile = fileArray[j] + ".ref";
-                    // File.Copy without overwrite throws if the ".ref" file already exists. That
-                    // means regenerating over existing references stops at the first one.
-                    File.Copy(fileArray[j], refFile);
+                    // An existing ".ref" file is overwritten, so the references can be regenerated.
+                    File.Copy(fileArray[j], refFile, true);
                     Console.WriteLine("Generated reference file for xml report " + refFile);
                 }
             }
@@ -172,10 +171,9 @@ namespace OpenProject
             // With no controller, nothing is analysed: not even the error counts or the log file
             // are written.
             if (project.GetControllerCount() == 0) return;
-            // Reads the workpiece at index 1 of the first controller's machine, not index 0. Only
-            // the first controller's workpiece is analysed, even when there are several
-            // controllers.
-            TreeNode workpiece = project.GetControllerByIndex(0).Machine.GetWorkpieceByIndex(1);
+            // Reads the first workpiece of the first controller's machine. Only the first
+            // controller's workpiece is analysed, even when there are several controllers.
+            TreeNode workpiece = project.GetControllerByIndex(0).Machine.GetWorkpieceByIndex(0);
             Console.WriteLine("Simulation results:");
             Console.WriteLine("Error count: " + project.ErrorCount);
             Console.WriteLine("Warning count: " + project.WarningCount);
