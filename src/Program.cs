@@ -107,6 +107,7 @@ namespace OpenProject
         {
             Project project = Program.mApp.ActiveProject();
             if (project.GetControllerCount() == 0) return false;
+            bool result = true;
             for(int i = 0; i< project.GetControllerCount(); i++)
             {
                 Controller controller = project.GetControllerByIndex(i);
@@ -120,7 +121,7 @@ namespace OpenProject
                 {
                     fileArray[j] = allFiles[j].ToString();
                     // A report with no matching ".ref" file only produces a message. It is not
-                    // counted as a failure, and the method still returns true.
+                    // counted as a failure; a mismatch is, and makes the method return false.
                     if (!File.Exists(fileArray[j] + ".ref"))
                     {
                         Console.WriteLine("No reference file for xml report " + fileArray[j]);
@@ -128,6 +129,7 @@ namespace OpenProject
                     else if (!CompareFiles(fileArray[j],fileArray[j]+".ref"))
                     {
                         Console.WriteLine("ERROR: XML report mismatching!");
+                        result = false;
                     }
                     else
                     {
@@ -135,7 +137,7 @@ namespace OpenProject
                     }
                 }
             }
-            return true;
+            return result;
 
         }
         private static bool GenerateRef()
